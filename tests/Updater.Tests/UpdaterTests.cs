@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace Updater.Tests
@@ -11,6 +14,7 @@ namespace Updater.Tests
     {
         static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
         static readonly string UpdaterExe = Path.Combine(Root, "src/Updater/bin/Debug/net48/Updater.exe");
+        static readonly string MainExe = Path.Combine(Root, "stubs/CameraRecorder/bin/Debug/net48/CameraRecorder.exe");
         const string NoSuchPid = "2147483647";
 
         static string NewFolder()
@@ -34,8 +38,48 @@ namespace Updater.Tests
             return File.ReadAllText(Path.Combine(appDir, "update_log.txt"));
         }
 
+        static bool WaitUntil(Func<bool> condition)
+        {
+            for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(30); Thread.Sleep(200))
+            {
+                if (condition())
+                    return true;
+            }
+            return false;
+        }
+
         static string[] Names(string dir) =>
             Directory.GetFileSystemEntries(dir).Select(p => Path.GetFileName(p)).OrderBy(n => n, StringComparer.Ordinal).ToArray();
+
+        // 已安装目录（路径含空格）：Updater.exe、旧主程序和一个只读文件
+        static string Install(string folder)
+        {
+            string app = Path.Combine(folder, "installed app");
+            Directory.CreateDirectory(app);
+            File.Copy(UpdaterExe, Path.Combine(app, "Updater.exe"));
+            File.WriteAllText(Path.Combine(app, "CameraRecorder.exe"), "旧版");
+            File.WriteAllText(Path.Combine(app, "settings.txt"), "旧");
+            File.SetAttributes(Path.Combine(app, "settings.txt"), FileAttributes.ReadOnly);
+            return app;
+        }
+
+        // 新文件：主程序、替换只读文件的 settings.txt、子目录中的文件
+        static string NewFiles(string folder, byte[] mainExe)
+        {
+            string dir = Path.Combine(folder, "new");
+            Directory.CreateDirectory(Path.Combine(dir, "plugins"));
+            File.WriteAllBytes(Path.Combine(dir, "CameraRecorder.exe"), mainExe);
+            File.WriteAllText(Path.Combine(dir, "settings.txt"), "新");
+            File.WriteAllText(Path.Combine(dir, "plugins", "readme.txt"), "新");
+            return dir;
+        }
+
+        static void AssertUpdated(string app, byte[] mainExe)
+        {
+            Assert.Equal(mainExe, File.ReadAllBytes(Path.Combine(app, "CameraRecorder.exe")));
+            Assert.Equal("新", File.ReadAllText(Path.Combine(app, "settings.txt")));
+            Assert.Equal("新", File.ReadAllText(Path.Combine(app, "plugins", "readme.txt")));
+        }
 
         [Theory]
         [InlineData("错误：没有提供任何参数。")]
@@ -54,6 +98,64 @@ namespace Updater.Tests
             for (int i = 0; i < args.Length; i++)
                 Assert.Contains($"参数[{i}] = \"{args[i]}\"", log);
             Assert.Equal(new[] { "Updater.exe", "update_log.txt" }, Names(folder));
+        }
+
+        [Fact]
+        public void FirstLevelUpdateReplacesFilesAndStartsNewMainExe()
+        {
+            string folder = NewFolder();
+            string app = Install(folder);
+            string newFiles = NewFiles(folder, File.ReadAllBytes(MainExe));
+            File.Copy(UpdaterExe, Path.Combine(newFiles, "Updater.exe"));
+            string package = Path.Combine(folder, "update.zip");
+            ZipFile.CreateFromDirectory(newFiles, package);
+            using var parent = Process.Start("sleep", "60")!;
+
+            Run(folder, app, package, parent.Id.ToString(), Path.Combine(app, "CameraRecorder.exe"));
+
+            string started = Path.Combine(app, "started.txt");
+            Assert.True(WaitUntil(() => File.Exists(started) && File.ReadAllText(started).EndsWith('\n')));
+            Assert.True(WaitUntil(() => Directory.GetDirectories(folder, "CameraRecorderUpdate_*").Length == 0));
+            Assert.Equal("2.0.0.0\n", File.ReadAllText(started));
+            AssertUpdated(app, File.ReadAllBytes(MainExe));
+            Assert.True(parent.HasExited);
+        }
+
+        [Fact]
+        public void CopyModeDoesNotStartMainExeWithoutVersion()
+        {
+            string folder = NewFolder();
+            string app = Install(folder);
+            byte[] noVersion = Encoding.UTF8.GetBytes("没有版本号");
+            string source = NewFiles(folder, noVersion);
+
+            string log = Run(folder, app, "--copy", source, app, Path.Combine(app, "CameraRecorder.exe"));
+
+            Assert.Contains("新主程序版本号未更新", log);
+            AssertUpdated(app, noVersion);
+            Assert.False(File.Exists(Path.Combine(app, "started.txt")));
+            Assert.False(Directory.Exists(source));
+        }
+
+        [Theory]
+        [InlineData(false, "解压失败")]
+        [InlineData(true, "错误：更新包中缺少 Updater.exe")]
+        public void BrokenPackageLeavesInstallationUnchanged(bool isZip, string error)
+        {
+            string folder = NewFolder();
+            string app = Install(folder);
+            string package = Path.Combine(folder, "update.zip");
+            if (isZip)
+                ZipFile.CreateFromDirectory(NewFiles(folder, File.ReadAllBytes(MainExe)), package);
+            else
+                File.WriteAllText(package, "不是 zip");
+
+            string log = Run(folder, app, package, NoSuchPid, Path.Combine(app, "CameraRecorder.exe"));
+
+            Assert.Contains(error, log);
+            Assert.Equal(new[] { "CameraRecorder.exe", "Updater.exe", "settings.txt", "update_log.txt" }, Names(app));
+            Assert.Equal("旧版", File.ReadAllText(Path.Combine(app, "CameraRecorder.exe")));
+            Assert.Equal("旧", File.ReadAllText(Path.Combine(app, "settings.txt")));
         }
     }
 }
