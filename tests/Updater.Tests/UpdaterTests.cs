@@ -24,7 +24,7 @@ namespace Updater.Tests
             return folder;
         }
 
-        // 运行 folder 下的 Updater.exe（LD_LIBRARY_PATH 指向 stubs/，TMPDIR 指向测试目录），返回其日志
+        // 运行 appDir 下的 Updater.exe（LD_LIBRARY_PATH 指向 stubs/，TMPDIR 指向测试目录），返回其日志
         static string Run(string folder, string appDir, params string[] args)
         {
             var info = new ProcessStartInfo("mono") { WorkingDirectory = folder };
