@@ -242,8 +242,7 @@ namespace Updater
         {
             try
             {
-                var fvi = FileVersionInfo.GetVersionInfo(mainExe);
-                string version = fvi.FileVersion;
+                string version = FileVersionInfo.GetVersionInfo(mainExe).FileVersion;
                 Log($"新主程序文件版本: {version}");
                 // 有版本号即视为成功
                 return !string.IsNullOrEmpty(version);
@@ -262,8 +261,7 @@ namespace Updater
                 string[] args = new string[numArgs];
                 for (int i = 0; i < numArgs; i++)
                 {
-                    IntPtr argPtr = Marshal.ReadIntPtr(argvPtr, i * IntPtr.Size);
-                    args[i] = Marshal.PtrToStringUni(argPtr);
+                    args[i] = Marshal.PtrToStringUni(Marshal.ReadIntPtr(argvPtr, i * IntPtr.Size));
                 }
                 return args;
             }
